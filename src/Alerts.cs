@@ -2,19 +2,6 @@ using System.Collections.Generic;
 
 namespace DSPTaskMaster
 {
-    public enum AlertState
-    {
-        Below,
-        Met,
-        Behind
-    }
-    public class AlertChange
-    {
-        public TodoItem Item;
-        public AlertState From;
-        public AlertState To;
-    }
-
     public class Alerts
     {
         public const float ReachedDelay = 2f;
@@ -71,7 +58,7 @@ namespace DSPTaskMaster
             }
             foreach (var item in items)
             {
-                if (item.Type == TaskType.Note)
+                if (item.Type == TaskType.Manual)
                 {
                     continue;
                 }

@@ -81,7 +81,7 @@ public class TaskOverlay
         // The resource lines are skipped here: they are for checking off the list, and in
         // a HUD row they're just noise.
         var visible = plugin.GetTodoItems()
-            .Where(t => t.Type != TaskType.Material)
+            .Where(t => t.Type != TaskType.Manual)
             .Where(t => t.PlanetId == 0 || planetId != 0 && t.PlanetId == planetId)
             .ToList();
         var active = TaskList.OverlayOrder(visible.Where(t => !t.IsCompleted), planetId);
@@ -208,7 +208,7 @@ public class TaskOverlay
 
         // Drives the red edge and the bar colour.
         row.Problem = tone == Tone.Problem;
-        SetStatus(row, statusText, tone);
+        SetStatus(row.Status, statusText, tone);
         row.FillImage.color = task.IsCompleted
             ? GameStyle.StatusMet
             : task.Type == TaskType.Research
@@ -243,7 +243,7 @@ public class TaskOverlay
     }
 
     /// <summary>The status tag and the tone it is drawn in; the tone drives the bar colour too.</summary>
-    private (string Text, Tone Tone) StatusTag(TodoItem task)
+    internal (string Text, Tone Tone) StatusTag(TodoItem task)
     {
         switch (task.Type)
         {
@@ -361,22 +361,22 @@ public class TaskOverlay
         return Loc.T("overlay.etaHours", (seconds / 3600).ToString("0.#", CultureInfo.InvariantCulture));
     }
 
-    private static void SetStatus(Row row, string text, Tone tone)
+    internal static void SetStatus(Text status, string text, Tone tone)
     {
-        row.Status.text = text.ToUpperInvariant();
+        status.text = text.ToUpperInvariant();
         switch (tone)
         {
             case Tone.Problem:
-                row.Status.color = GameStyle.StatusLagging;
+                status.color = GameStyle.StatusLagging;
                 break;
             case Tone.Done:
-                row.Status.color = GameStyle.StatusMet;
+                status.color = GameStyle.StatusMet;
                 break;
             case Tone.Muted:
-                row.Status.color = GameStyle.MutedText;
+                status.color = GameStyle.MutedText;
                 break;
             default:
-                row.Status.color = Accent;
+                status.color = Accent;
                 break;
         }
     }
@@ -649,7 +649,7 @@ public class TaskOverlay
         return row;
     }
 
-    private static Image NewImage(string name, Transform parent, Color color)
+    internal static Image NewImage(string name, Transform parent, Color color)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
@@ -659,7 +659,7 @@ public class TaskOverlay
         return img;
     }
 
-    private static Text NewText(string name, Transform parent, string text, int size, Color color, TextAnchor align)
+    internal static Text NewText(string name, Transform parent, string text, int size, Color color, TextAnchor align)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
@@ -676,7 +676,7 @@ public class TaskOverlay
     }
 
     /// <summary>Insets a rect from each side of its parent.</summary>
-    private static void Stretch(RectTransform rt, float left, float right, float top, float bottom)
+    internal static void Stretch(RectTransform rt, float left, float right, float top, float bottom)
     {
         rt.anchorMin = Vector2.zero;
         rt.anchorMax = Vector2.one;
@@ -696,7 +696,7 @@ public class TaskOverlay
         return local.y > -HeaderHeight;
     }
 
-    private static void AddTrigger(EventTrigger et, EventTriggerType type, UnityAction<BaseEventData> action)
+    internal static void AddTrigger(EventTrigger et, EventTriggerType type, UnityAction<BaseEventData> action)
     {
         var entry = new EventTrigger.Entry { eventID = type };
         entry.callback.AddListener(action);
@@ -764,7 +764,7 @@ public class TaskOverlay
     }
 
     /// <summary>The status-tag colour groups: info is blue, problem is red, done green, muted grey.</summary>
-    private enum Tone
+    internal enum Tone
     {
         Info,
         Problem,

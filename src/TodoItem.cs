@@ -68,10 +68,10 @@ namespace DSPTaskMaster
                 switch (Type)
                 {
                     case TaskType.ProductionTarget:
-                    case TaskType.BuildingCount:
+                    case TaskType.Building:
                     case TaskType.Research:
                     case TaskType.Surplus:
-                    case TaskType.SphereTarget:
+                    case TaskType.Sphere:
                     case TaskType.Power:
                         return true;
                     default:

@@ -1,0 +1,390 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace DSPTaskMaster;
+
+/// <summary>
+///     Owns the task window (Alt+T) and the overlay. The window shows the viewed planet's
+///     tasks, open ones first, then the global tasks; each row carries the numbers the
+///     per-second update refreshes.
+/// </summary>
+public class UIManager : MonoBehaviour
+{
+    public static UIManager Instance;
+
+    private const float HeaderHeight = 30f;
+
+    private const float RowHeight = 46f;
+
+    private readonly TaskOverlay _overlay = new();
+
+    private readonly List<Row> _rows = new();
+
+    // 0 follows the player; the planet overview picks another.
+    private int _viewed;
+
+    private GameObject _window;
+    private RectTransform _windowRt;
+    private Canvas _canvas;
+    private Text _title;
+    private RectTransform _content;
+
+    public bool IsWindowOpen => _window != null && _window.activeSelf;
+
+    /// <summary>The planet whose tasks the window shows.</summary>
+    public int ViewedPlanetId => _viewed != 0 ? _viewed : Plugin.Instance.GetDisplayPlanetId();
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public void OnLocalPlanetChanged()
+    {
+        _viewed = 0;
+    }
+
+    public void UpdateOverlay()
+    {
+        _overlay.Update();
+    }
+
+    public static Sprite GetTaskIcon(TodoItem task)
+    {
+        switch (task.Type)
+        {
+            case TaskType.InventoryTarget:
+            case TaskType.ProductionTarget:
+            case TaskType.Surplus:
+            case TaskType.Building:
+                return GameData.ItemIcon(task.ItemId);
+            case TaskType.Research:
+                return GameData.TechIcon(task.ItemId);
+            default:
+                return null;
+        }
+    }
+
+    public void ToggleWindow()
+    {
+        if (IsWindowOpen)
+        {
+            _window.SetActive(false);
+        }
+        else
+        {
+            if (_window == null && !Build()) return;
+            _window.SetActive(true);
+            RefreshUI();
+        }
+
+        // The overlay steps aside while the window is open.
+        UpdateOverlay();
+    }
+
+    /// <summary>Rebuilds the window's rows from the task list.</summary>
+    public void RefreshUI()
+    {
+        if (!IsWindowOpen) return;
+
+        foreach (var child in Children(_content)) Destroy(child.gameObject);
+        _rows.Clear();
+
+        var plugin = Plugin.Instance;
+        var tasks = plugin.GetTodoItems();
+        var planetId = ViewedPlanetId;
+        _title.text = HeaderTitle(planetId);
+
+        if (planetId == 0)
+        {
+            AddLine(Loc.T("window.landOnPlanet"));
+        }
+        else
+        {
+            var planetTasks = tasks.Where(t => t.PlanetId == planetId).ToList();
+            if (planetTasks.Count == 0) AddLine(Loc.T("window.noPlanetTasks"));
+            AddRows(planetTasks);
+        }
+
+        var global = tasks.Where(t => t.PlanetId == 0).ToList();
+        AddLine(Loc.T("window.global", global.Count(t => !t.IsCompleted), global.Count)).fontStyle = FontStyle.Bold;
+        AddRows(global);
+        UpdateValues();
+    }
+
+    /// <summary>Refreshes the numbers of the rows shown.</summary>
+    public void UpdateValues()
+    {
+        if (!IsWindowOpen) return;
+        foreach (var row in _rows) UpdateRow(row);
+    }
+
+    private string HeaderTitle(int planetId)
+    {
+        if (planetId == 0) return Loc.T("window.noPlanet");
+        var name = TaskText.PlanetName(planetId);
+        var plugin = Plugin.Instance;
+        if (planetId != plugin.GetDisplayPlanetId()) return Loc.T("window.viewing", name);
+        return plugin.IsOnPlanet() ? name : Loc.T("window.lastVisited", name);
+    }
+
+    // Open tasks first, then done ones, each in list order.
+    private void AddRows(List<TodoItem> tasks)
+    {
+        foreach (var task in tasks.Where(t => !t.IsCompleted).Concat(tasks.Where(t => t.IsCompleted)))
+        {
+            _rows.Add(CreateRow(task));
+        }
+    }
+
+    private Text AddLine(string text)
+    {
+        var line = TaskOverlay.NewText("Line", _content, text, 12, GameStyle.MutedText, TextAnchor.MiddleLeft);
+        line.horizontalOverflow = HorizontalWrapMode.Wrap;
+        var le = line.gameObject.AddComponent<LayoutElement>();
+        le.minHeight = 22f;
+        le.preferredHeight = 22f;
+        return line;
+    }
+
+    private static IEnumerable<Transform> Children(Transform parent)
+    {
+        var children = new List<Transform>();
+        for (var i = 0; i < parent.childCount; i++) children.Add(parent.GetChild(i));
+        return children;
+    }
+
+    private bool Build()
+    {
+        var overlayCanvas = UIRoot.instance?.overlayCanvas;
+        if (overlayCanvas == null) return false;
+
+        GameStyle.Init();
+        _canvas = overlayCanvas;
+
+        _window = new GameObject("TaskMasterWindow");
+        _window.layer = LayerMask.NameToLayer("UI");
+        _windowRt = _window.AddComponent<RectTransform>();
+        _windowRt.SetParent(overlayCanvas.transform, false);
+        _windowRt.anchorMin = _windowRt.anchorMax = new Vector2(0.5f, 0.5f);
+        _windowRt.pivot = new Vector2(0f, 1f);
+        LoadPlacement();
+        GameStyle.CreateWindowBackground(_window);
+
+        BuildHeader();
+
+        // The rows scroll under the header.
+        var viewport = TaskOverlay.NewImage("Viewport", _windowRt, new Color(0f, 0f, 0f, 0f));
+        viewport.raycastTarget = true;
+        TaskOverlay.Stretch(viewport.rectTransform, 8f, 8f, HeaderHeight + 4f, 8f);
+        viewport.gameObject.AddComponent<RectMask2D>();
+
+        var content = new GameObject("Content");
+        _content = content.AddComponent<RectTransform>();
+        _content.SetParent(viewport.transform, false);
+        _content.anchorMin = new Vector2(0f, 1f);
+        _content.anchorMax = new Vector2(1f, 1f);
+        _content.pivot = new Vector2(0.5f, 1f);
+        _content.sizeDelta = Vector2.zero;
+        var layout = content.AddComponent<VerticalLayoutGroup>();
+        layout.spacing = 2f;
+        layout.childControlHeight = true;
+        layout.childControlWidth = true;
+        layout.childForceExpandHeight = false;
+        layout.childForceExpandWidth = true;
+        content.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+
+        var scroll = viewport.gameObject.AddComponent<ScrollRect>();
+        scroll.content = _content;
+        scroll.viewport = viewport.rectTransform;
+        scroll.horizontal = false;
+        scroll.scrollSensitivity = 20f;
+        return true;
+    }
+
+    private void BuildHeader()
+    {
+        var strip = TaskOverlay.NewImage("Header", _windowRt, GameStyle.RowColor);
+        strip.raycastTarget = true;
+        var rt = strip.rectTransform;
+        rt.anchorMin = new Vector2(0f, 1f);
+        rt.anchorMax = new Vector2(1f, 1f);
+        rt.pivot = new Vector2(0.5f, 1f);
+        rt.sizeDelta = new Vector2(0f, HeaderHeight);
+
+        _title = TaskOverlay.NewText("Title", strip.transform, "", 14, GameStyle.TextColor, TextAnchor.MiddleLeft);
+        _title.fontStyle = FontStyle.Bold;
+        TaskOverlay.Stretch(_title.rectTransform, 10f, 40f, 0f, 0f);
+
+        var close = NewButton("CloseButton", strip.transform, "×", 20f);
+        var closeRt = close.GetComponent<RectTransform>();
+        closeRt.anchorMin = closeRt.anchorMax = closeRt.pivot = new Vector2(1f, 0.5f);
+        closeRt.anchoredPosition = new Vector2(-6f, 0f);
+        closeRt.sizeDelta = new Vector2(24f, 24f);
+        GameStyle.StyleIconButton(close, 14f);
+        close.onClick.AddListener(ToggleWindow);
+
+        // Dragging the header moves the window.
+        var trigger = strip.gameObject.AddComponent<EventTrigger>();
+        TaskOverlay.AddTrigger(trigger, EventTriggerType.Drag, (data) =>
+        {
+            var pointer = (PointerEventData)data;
+            var scale = _canvas != null && _canvas.scaleFactor > 0f ? _canvas.scaleFactor : 1f;
+            _windowRt.anchoredPosition += pointer.delta / scale;
+        });
+        TaskOverlay.AddTrigger(trigger, EventTriggerType.EndDrag, (data) => SavePlacement());
+    }
+
+    /// <summary>A button with a text label.</summary>
+    internal static Button NewButton(string name, Transform parent, string label, float width)
+    {
+        var img = TaskOverlay.NewImage(name, parent, GameStyle.ButtonColor);
+        img.raycastTarget = true;
+        GameStyle.ApplyButton(img);
+        img.rectTransform.sizeDelta = new Vector2(width, 22f);
+        var btn = img.gameObject.AddComponent<Button>();
+        btn.targetGraphic = img;
+        var text = TaskOverlay.NewText("Label", img.transform, label, 12, GameStyle.TextColor, TextAnchor.MiddleCenter);
+        TaskOverlay.Stretch(text.rectTransform, 4f, 4f, 0f, 0f);
+        return btn;
+    }
+
+    /// <summary>
+    ///     Places the window from the settings; a width of 0 sizes it to the screen and
+    ///     centres it.
+    /// </summary>
+    private void LoadPlacement()
+    {
+        var plugin = Plugin.Instance;
+        if (plugin.WindowWidth.Value > 0f)
+        {
+            var height = plugin.WindowHeight.Value > 0f ? plugin.WindowHeight.Value : 600f;
+            _windowRt.sizeDelta = new Vector2(plugin.WindowWidth.Value, height);
+            _windowRt.anchoredPosition = new Vector2(plugin.WindowX.Value, plugin.WindowY.Value);
+            return;
+        }
+
+        var screen = _canvas.transform is RectTransform crt && crt.rect.height > 0f
+            ? crt.rect.size
+            : new Vector2(1920f, 1080f);
+        var size = new Vector2(Mathf.Clamp(screen.x * 0.3f, 420f, 640f), Mathf.Clamp(screen.y * 0.7f, 360f, 900f));
+        _windowRt.sizeDelta = size;
+        _windowRt.anchoredPosition = new Vector2(-size.x / 2f, size.y / 2f);
+    }
+
+    private void SavePlacement()
+    {
+        var plugin = Plugin.Instance;
+        plugin.WindowX.Value = _windowRt.anchoredPosition.x;
+        plugin.WindowY.Value = _windowRt.anchoredPosition.y;
+        plugin.WindowWidth.Value = _windowRt.sizeDelta.x;
+        plugin.WindowHeight.Value = _windowRt.sizeDelta.y;
+    }
+
+    private Row CreateRow(TodoItem task)
+    {
+        var bg = TaskOverlay.NewImage("Row", _content, task.IsCompleted ? GameStyle.RowDoneColor : GameStyle.RowColor);
+        var row = new Row { Task = task, Go = bg.gameObject };
+        var le = row.Go.AddComponent<LayoutElement>();
+        le.minHeight = RowHeight;
+        le.preferredHeight = RowHeight;
+
+        var icon = TaskOverlay.NewImage("Icon", bg.transform, Color.white);
+        var iconRt = icon.rectTransform;
+        iconRt.anchorMin = iconRt.anchorMax = iconRt.pivot = new Vector2(0f, 0.5f);
+        iconRt.anchoredPosition = new Vector2(8f, 0f);
+        iconRt.sizeDelta = new Vector2(28f, 28f);
+        icon.sprite = GetTaskIcon(task);
+        icon.color = icon.sprite != null ? Color.white : Color.gray;
+
+        row.Name = RowText(row, "Name", 12, GameStyle.TextColor, TextAnchor.MiddleLeft, 44f, 200f, -4f);
+        row.Value = RowText(row, "Value", 12, GameStyle.TextColor, TextAnchor.MiddleRight, 44f, 100f, -4f);
+        row.Status = RowText(row, "Status", 10, GameStyle.TextColor, TextAnchor.MiddleRight, 0f, 8f, -4f);
+        row.Status.fontStyle = FontStyle.Bold;
+        row.Status.rectTransform.anchorMin = new Vector2(1f, 1f);
+        row.Status.rectTransform.sizeDelta = new Vector2(90f, 15f);
+
+        var bar = TaskOverlay.NewImage("Bar", bg.transform, GameStyle.BarBackground);
+        var barRt = bar.rectTransform;
+        barRt.anchorMin = new Vector2(0f, 1f);
+        barRt.anchorMax = new Vector2(1f, 1f);
+        barRt.pivot = new Vector2(0f, 1f);
+        barRt.anchoredPosition = new Vector2(44f, -22f);
+        barRt.sizeDelta = new Vector2(-52f, 4f);
+        row.FillImage = TaskOverlay.NewImage("Fill", bar.transform, GameStyle.StatusBelow);
+        row.Fill = row.FillImage.rectTransform;
+        row.Fill.anchorMin = Vector2.zero;
+        row.Fill.offsetMin = Vector2.zero;
+        row.Fill.offsetMax = Vector2.zero;
+
+        row.Progress = RowText(row, "Progress", 10, GameStyle.MutedText, TextAnchor.MiddleLeft, 44f, 8f, -28f);
+        row.Detail = RowText(row, "Detail", 10, GameStyle.ActualText, TextAnchor.MiddleRight, 44f, 8f, -28f);
+        return row;
+    }
+
+    // A line of text in a row, inset from both sides, hanging from the given height.
+    private static Text RowText(Row row, string name, int size, Color color, TextAnchor align, float left, float right, float top)
+    {
+        var text = TaskOverlay.NewText(name, row.Go.transform, "", size, color, align);
+        var rt = text.rectTransform;
+        rt.anchorMin = new Vector2(0f, 1f);
+        rt.anchorMax = new Vector2(1f, 1f);
+        rt.pivot = new Vector2(0f, 1f);
+        rt.anchoredPosition = new Vector2(left, top);
+        rt.sizeDelta = new Vector2(-left - right, 15f);
+        return text;
+    }
+
+    private void UpdateRow(Row row)
+    {
+        var task = row.Task;
+        row.Name.text = TaskText.ShortName(task);
+        row.Value.text = task.Type == TaskType.Manual ? "" : TaskText.ShortValue(task);
+        row.Fill.anchorMax = new Vector2(TaskText.Progress(task), 1f);
+        row.Progress.text = task.Type == TaskType.Manual ? "" : TaskText.ProgressLine(task);
+        row.Detail.text = DetailLine(task);
+
+        var (text, tone) = task.IsCompleted ? (Loc.T("status.done"), TaskOverlay.Tone.Done) : _overlay.StatusTag(task);
+        TaskOverlay.SetStatus(row.Status, task.Type == TaskType.Manual && !task.IsCompleted ? "" : text, tone);
+        row.FillImage.color = task.IsCompleted
+            ? GameStyle.StatusMet
+            : tone == TaskOverlay.Tone.Problem
+                ? GameStyle.StatusLagging
+                : GameStyle.StatusBelow;
+    }
+
+    /// <summary>The second line of a row, by the task's type.</summary>
+    private static string DetailLine(TodoItem task)
+    {
+        switch (task.Type)
+        {
+            case TaskType.ProductionTarget:
+                return Loc.T("window.actual", TaskText.Fmt(task.ActualAmount));
+            case TaskType.Surplus:
+                return Loc.T("window.madeUsed", TaskText.Fmt(task.ActualAmount), TaskText.Fmt(task.TotalAmount));
+            case TaskType.Power:
+                return Loc.T("window.genDemand", TaskText.FmtPower(task.ActualAmount), TaskText.FmtPower(task.TotalAmount));
+            case TaskType.Research:
+                return TaskText.ResearchStatusText(task.Research);
+            default:
+                return "";
+        }
+    }
+
+    /// <summary>One task's row in the window.</summary>
+    private class Row
+    {
+        public TodoItem Task;
+        public GameObject Go;
+        public Text Name;
+        public Text Value;
+        public Text Status;
+        public RectTransform Fill;
+        public Image FillImage;
+        public Text Progress;
+        public Text Detail;
+    }
+}
