@@ -19,20 +19,35 @@ public class UIManager : MonoBehaviour
 
     private const float RowHeight = 46f;
 
+    private const float ToolbarHeight = 60f;
+
     private readonly TaskOverlay _overlay = new();
+
+    private readonly TrackPopup _track = new();
+
+    private readonly DetailsWindow _details = new();
 
     private readonly List<Row> _rows = new();
 
     // 0 follows the player; the planet overview picks another.
     private int _viewed;
 
+    private bool _addGlobal;
+
     private GameObject _window;
     private RectTransform _windowRt;
     private Canvas _canvas;
     private Text _title;
+    private InputField _reminder;
+    private Text _addSwitch;
     private RectTransform _content;
 
     public bool IsWindowOpen => _window != null && _window.activeSelf;
+
+    internal RectTransform WindowRect => _windowRt;
+
+    /// <summary>Where new tasks go: the viewed planet, or the global list (0).</summary>
+    internal int AddPlanetId => _addGlobal ? 0 : ViewedPlanetId;
 
     /// <summary>The planet whose tasks the window shows.</summary>
     public int ViewedPlanetId => _viewed != 0 ? _viewed : Plugin.Instance.GetDisplayPlanetId();
@@ -73,6 +88,8 @@ public class UIManager : MonoBehaviour
         if (IsWindowOpen)
         {
             _window.SetActive(false);
+            _track.Close();
+            _details.Close();
         }
         else
         {
@@ -97,6 +114,7 @@ public class UIManager : MonoBehaviour
         var tasks = plugin.GetTodoItems();
         var planetId = ViewedPlanetId;
         _title.text = HeaderTitle(planetId);
+        _addSwitch.text = Loc.T(AddPlanetId == 0 ? "window.addGlobal" : "window.addPlanet");
 
         if (planetId == 0)
         {
@@ -120,6 +138,14 @@ public class UIManager : MonoBehaviour
     {
         if (!IsWindowOpen) return;
         foreach (var row in _rows) UpdateRow(row);
+        _details.Refresh();
+    }
+
+    /// <summary>Adds a task at the end of the list.</summary>
+    internal void AddTask(TodoItem task)
+    {
+        Plugin.Instance.GetTodoItems().Add(task);
+        RefreshUI();
     }
 
     private string HeaderTitle(int planetId)
@@ -175,11 +201,12 @@ public class UIManager : MonoBehaviour
         GameStyle.CreateWindowBackground(_window);
 
         BuildHeader();
+        BuildToolbar();
 
-        // The rows scroll under the header.
+        // The rows scroll under the toolbar.
         var viewport = TaskOverlay.NewImage("Viewport", _windowRt, new Color(0f, 0f, 0f, 0f));
         viewport.raycastTarget = true;
-        TaskOverlay.Stretch(viewport.rectTransform, 8f, 8f, HeaderHeight + 4f, 8f);
+        TaskOverlay.Stretch(viewport.rectTransform, 8f, 8f, HeaderHeight + ToolbarHeight, 8f);
         viewport.gameObject.AddComponent<RectMask2D>();
 
         var content = new GameObject("Content");
@@ -238,6 +265,47 @@ public class UIManager : MonoBehaviour
         TaskOverlay.AddTrigger(trigger, EventTriggerType.EndDrag, (data) => SavePlacement());
     }
 
+    // The reminder box with its Add button, then the switch for where tasks go and Track.
+    private void BuildToolbar()
+    {
+        _reminder = NewInput("Reminder", _windowRt, Loc.T("window.reminderPlaceholder"), 0f);
+        var reminderRt = _reminder.GetComponent<RectTransform>();
+        Pin(reminderRt, 8f, HeaderHeight + 6f);
+        reminderRt.anchorMax = Vector2.one;
+        reminderRt.sizeDelta = new Vector2(-76f, 22f);
+        var add = NewButton("AddReminder", _windowRt, Loc.T("common.add"), 54f);
+        Pin(add.GetComponent<RectTransform>(), -8f, HeaderHeight + 6f);
+        add.onClick.AddListener(AddReminder);
+
+        var addSwitch = NewButton("AddTo", _windowRt, "", 100f);
+        Pin(addSwitch.GetComponent<RectTransform>(), 8f, HeaderHeight + 32f);
+        _addSwitch = addSwitch.GetComponentInChildren<Text>();
+        addSwitch.onClick.AddListener(() =>
+        {
+            _addGlobal = !_addGlobal;
+            RefreshUI();
+        });
+
+        var track = NewButton("Track", _windowRt, Loc.T("window.track"), 80f);
+        Pin(track.GetComponent<RectTransform>(), 112f, HeaderHeight + 32f);
+        track.onClick.AddListener(_track.Toggle);
+    }
+
+    /// <summary>Pins a control to the window's top left, or top right for a negative x.</summary>
+    private static void Pin(RectTransform rt, float x, float top)
+    {
+        rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(x < 0f ? 1f : 0f, 1f);
+        rt.anchoredPosition = new Vector2(x, -top);
+    }
+
+    private void AddReminder()
+    {
+        var text = _reminder.text.Trim();
+        if (text.Length == 0) return;
+        _reminder.text = "";
+        AddTask(new TodoItem(text, TaskType.Manual, 0, 0, AddPlanetId));
+    }
+
     /// <summary>A button with a text label.</summary>
     internal static Button NewButton(string name, Transform parent, string label, float width)
     {
@@ -250,6 +318,24 @@ public class UIManager : MonoBehaviour
         var text = TaskOverlay.NewText("Label", img.transform, label, 12, GameStyle.TextColor, TextAnchor.MiddleCenter);
         TaskOverlay.Stretch(text.rectTransform, 4f, 4f, 0f, 0f);
         return btn;
+    }
+
+    /// <summary>A text box with a placeholder.</summary>
+    internal static InputField NewInput(string name, Transform parent, string placeholder, float width)
+    {
+        var img = TaskOverlay.NewImage(name, parent, GameStyle.FieldColor);
+        img.raycastTarget = true;
+        img.rectTransform.sizeDelta = new Vector2(width, 22f);
+        var field = img.gameObject.AddComponent<InputField>();
+        field.targetGraphic = img;
+        var hint = TaskOverlay.NewText("Placeholder", img.transform, placeholder, 12, GameStyle.MutedText, TextAnchor.MiddleLeft);
+        TaskOverlay.Stretch(hint.rectTransform, 6f, 6f, 0f, 0f);
+        field.placeholder = hint;
+        field.textComponent = TaskOverlay.NewText("Text", img.transform, "", 12, GameStyle.TextColor, TextAnchor.MiddleLeft);
+        TaskOverlay.Stretch(field.textComponent.rectTransform, 6f, 6f, 0f, 0f);
+        // The placeholder shows while the box is empty.
+        field.onValueChanged.AddListener(text => hint.enabled = text.Length == 0);
+        return field;
     }
 
     /// <summary>
@@ -291,6 +377,12 @@ public class UIManager : MonoBehaviour
         var le = row.Go.AddComponent<LayoutElement>();
         le.minHeight = RowHeight;
         le.preferredHeight = RowHeight;
+        if (task.Type is TaskType.ProductionTarget or TaskType.Surplus or TaskType.Power)
+        {
+            // A click on the row, not on its buttons, opens the details.
+            bg.raycastTarget = true;
+            TaskOverlay.AddTrigger(row.Go.AddComponent<EventTrigger>(), EventTriggerType.PointerClick, (data) => _details.Show(task));
+        }
 
         var icon = TaskOverlay.NewImage("Icon", bg.transform, Color.white);
         var iconRt = icon.rectTransform;
@@ -347,13 +439,20 @@ public class UIManager : MonoBehaviour
         row.Progress.text = task.Type == TaskType.Manual ? "" : TaskText.ProgressLine(task);
         row.Detail.text = DetailLine(task);
 
-        var (text, tone) = task.IsCompleted ? (Loc.T("status.done"), TaskOverlay.Tone.Done) : _overlay.StatusTag(task);
-        TaskOverlay.SetStatus(row.Status, task.Type == TaskType.Manual && !task.IsCompleted ? "" : text, tone);
+        var (text, tone) = StatusTag(task);
+        TaskOverlay.SetStatus(row.Status, text, tone);
         row.FillImage.color = task.IsCompleted
             ? GameStyle.StatusMet
             : tone == TaskOverlay.Tone.Problem
                 ? GameStyle.StatusLagging
                 : GameStyle.StatusBelow;
+    }
+
+    /// <summary>The status tag the overlay shows for a task; none on an open reminder.</summary>
+    internal (string Text, TaskOverlay.Tone Tone) StatusTag(TodoItem task)
+    {
+        if (task.IsCompleted) return (Loc.T("status.done"), TaskOverlay.Tone.Done);
+        return task.Type == TaskType.Manual ? ("", TaskOverlay.Tone.Muted) : _overlay.StatusTag(task);
     }
 
     /// <summary>The second line of a row, by the task's type.</summary>

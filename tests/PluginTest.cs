@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using DSPTaskMaster;
 using Example;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 // The plug-in, the game and Unity are all static state: one test at a time.
@@ -36,6 +39,38 @@ namespace Tests
         }
 
         protected TodoItem Task(int index) => Plugin.GetTodoItems()[index];
+
+        /// <summary>The shown button with this label (inside the given object, if any).</summary>
+        protected static Button Button(string label, GameObject within = null)
+        {
+            var root = within ?? UIRoot.instance.overlayCanvas.gameObject;
+            return root.GetComponentsInChildren<Button>(false).First(b => b.GetComponentInChildren<Text>()?.text == label);
+        }
+
+        protected static void Click(string label, GameObject within = null) => Button(label, within).onClick.Invoke();
+
+        /// <summary>The shown text box with this placeholder.</summary>
+        protected static InputField Field(string placeholder)
+        {
+            return UIRoot.instance.overlayCanvas.GetComponentsInChildren<InputField>(false).First(f => ((Text)f.placeholder).text == placeholder);
+        }
+
+        /// <summary>The shown text, and the object above it that takes clicks (a row).</summary>
+        protected static GameObject Clickable(string text)
+        {
+            var t = UIRoot.instance.overlayCanvas.GetComponentsInChildren<Text>(false).First(x => x.text == text).transform;
+            while (t.GetComponent<EventTrigger>() == null) t = t.parent;
+            return t.gameObject;
+        }
+
+        /// <summary>A click on the shown text's row, as the event system sends it.</summary>
+        protected static void ClickOn(string text)
+        {
+            foreach (var entry in Clickable(text).GetComponent<EventTrigger>().triggers.Where(e => e.eventID == EventTriggerType.PointerClick))
+            {
+                entry.callback.Invoke(new PointerEventData());
+            }
+        }
 
         public void Dispose()
         {

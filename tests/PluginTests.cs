@@ -153,7 +153,7 @@ namespace Tests
 
             Assert.Equal(new[]
             {
-                "Earth", "×",
+                "Earth", "×", "Add a reminder...", "Add", "Add: Planet", "Track...",
                 "Gear", "135/150", "MISSING INPUT", "Cap 135 / 150 /min [90%]", "Actual 100/min",
                 "Iron Ingot surplus", "+20/min", "DONE", "Surplus +20 / +10 /min [100%]", "Made 120  Used 100",
                 "Global (1 open / 1)",
