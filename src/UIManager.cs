@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -21,6 +22,8 @@ public class UIManager : MonoBehaviour
 
     private const float ToolbarHeight = 60f;
 
+    private const float UndoBarHeight = 30f;
+
     private readonly TaskOverlay _overlay = new();
 
     private readonly TrackPopup _track = new();
@@ -29,10 +32,19 @@ public class UIManager : MonoBehaviour
 
     private readonly List<Row> _rows = new();
 
+    private readonly UndoDelete _undo = new();
+
     // 0 follows the player; the planet overview picks another.
     private int _viewed;
 
     private bool _addGlobal;
+
+    private bool _hideDone;
+
+    // The planet overview shows in the window instead of the tasks.
+    private bool _showPlanets;
+
+    private bool _planetsShowDone;
 
     private GameObject _window;
     private RectTransform _windowRt;
@@ -40,6 +52,9 @@ public class UIManager : MonoBehaviour
     private Text _title;
     private InputField _reminder;
     private Text _addSwitch;
+    private Text _hideSwitch;
+    private GameObject _undoBar;
+    private Text _undoText;
     private RectTransform _content;
 
     public bool IsWindowOpen => _window != null && _window.activeSelf;
@@ -115,6 +130,15 @@ public class UIManager : MonoBehaviour
         var planetId = ViewedPlanetId;
         _title.text = HeaderTitle(planetId);
         _addSwitch.text = Loc.T(AddPlanetId == 0 ? "window.addGlobal" : "window.addPlanet");
+        _hideSwitch.text = Loc.T(_hideDone ? "window.showDone" : "common.hideDone");
+        _undoBar.SetActive(_undo.IsPendingFor(tasks));
+        if (_showPlanets)
+        {
+            _title.text = Loc.T("planets.title");
+            AddPlanets(tasks);
+            return;
+        }
+
 
         if (planetId == 0)
         {
@@ -138,6 +162,7 @@ public class UIManager : MonoBehaviour
     {
         if (!IsWindowOpen) return;
         foreach (var row in _rows) UpdateRow(row);
+        if (_undo.Expire(Time.unscaledTime)) _undoBar.SetActive(false);
         _details.Refresh();
     }
 
@@ -157,13 +182,127 @@ public class UIManager : MonoBehaviour
         return plugin.IsOnPlanet() ? name : Loc.T("window.lastVisited", name);
     }
 
-    // Open tasks first, then done ones, each in list order.
+    // Open tasks first, then done ones, each in list order; done ones may be hidden.
     private void AddRows(List<TodoItem> tasks)
     {
-        foreach (var task in tasks.Where(t => !t.IsCompleted).Concat(tasks.Where(t => t.IsCompleted)))
+        var done = tasks.Where(t => t.IsCompleted).ToList();
+        if (_hideDone && done.Count > 0 && done.Count == tasks.Count)
         {
-            _rows.Add(CreateRow(task));
+            AddLine(Loc.T("window.allHidden", done.Count));
+            return;
         }
+
+        foreach (var task in tasks.Where(t => !t.IsCompleted)) _rows.Add(CreateRow(task));
+        if (_hideDone && done.Count > 0) AddLine(Loc.T("window.completedHidden", done.Count));
+        if (!_hideDone) foreach (var task in done) _rows.Add(CreateRow(task));
+    }
+
+    /// <summary>The planets that have tasks, grouped by star, each with View and navigation.</summary>
+    private void AddPlanets(List<TodoItem> tasks)
+    {
+        var planets = tasks.Where(t => t.PlanetId != 0).GroupBy(t => t.PlanetId).ToList();
+        if (planets.Count == 0)
+        {
+            AddLine(Loc.T("planets.none"));
+            return;
+        }
+
+        AddContentButton(Loc.T("planets.follow"), () => View(0));
+        var done = planets.Count(p => p.All(t => t.IsCompleted));
+        if (done > 0)
+        {
+            AddContentButton(Loc.T("planets.showDone", done), () =>
+            {
+                _planetsShowDone = !_planetsShowDone;
+                RefreshUI();
+            });
+        }
+
+        var shown = planets.Where(p => _planetsShowDone || p.Any(t => !t.IsCompleted)).ToList();
+        if (shown.Count == 0) AddLine(Loc.T("planets.allDone"));
+
+        var galaxy = GameMain.data?.galaxy;
+        var playerStar = galaxy?.PlanetById(Plugin.Instance.GetDisplayPlanetId())?.star;
+        foreach (var star in shown.GroupBy(p => galaxy?.PlanetById(p.Key)?.star))
+        {
+            var name = star.Key == null
+                ? Loc.T("planets.unknownSystem")
+                : star.Key == playerStar
+                    ? Loc.T("planets.thisSystem", TaskText.StarName(star.Key.id))
+                    : TaskText.StarName(star.Key.id);
+            var line = AddLine(name);
+            line.fontStyle = FontStyle.Bold;
+            var count = star.Count() == 1 ? Loc.T("common.planetCount.one") : Loc.T("common.planetCount", star.Count());
+            var countText = TaskOverlay.NewText("Count", line.transform, count, 11, GameStyle.MutedText, TextAnchor.MiddleRight);
+            TaskOverlay.Stretch(countText.rectTransform, 0f, 8f, 0f, 0f);
+            foreach (var planet in star) AddPlanet(planet.Key, planet.ToList());
+        }
+    }
+
+    private void AddPlanet(int planetId, List<TodoItem> tasks)
+    {
+        var bg = TaskOverlay.NewImage("Planet", _content, GameStyle.RowColor);
+        var le = bg.gameObject.AddComponent<LayoutElement>();
+        le.minHeight = 30f;
+        le.preferredHeight = 30f;
+
+        var name = TaskText.PlanetName(planetId);
+        if (planetId == Plugin.Instance.GetCurrentPlanetId()) name = Loc.T("planets.youAreHere", name);
+        var nameText = TaskOverlay.NewText("Name", bg.transform, name, 12, GameStyle.TextColor, TextAnchor.MiddleLeft);
+        TaskOverlay.Stretch(nameText.rectTransform, 10f, 260f, 0f, 0f);
+
+        var open = tasks.Count(t => !t.IsCompleted);
+        var behind = tasks.Count(t => t.HasProblem());
+        var state = open == 0
+            ? Loc.T("planets.allDoneCount", tasks.Count)
+            : Loc.T("planets.open", open) + (behind > 0 ? "   " + Loc.T("planets.behind", behind) : "");
+        var stateText = TaskOverlay.NewText("State", bg.transform, state, 11, behind > 0 ? GameStyle.StatusLagging : GameStyle.MutedText, TextAnchor.MiddleRight);
+        TaskOverlay.Stretch(stateText.rectTransform, 10f, 110f, 0f, 0f);
+
+        var viewing = planetId == ViewedPlanetId;
+        var view = NewButton("View", bg.transform, Loc.T(viewing ? "planets.viewing" : "planets.view"), 64f);
+        Pin(view.GetComponent<RectTransform>(), -38f, 4f);
+        view.onClick.AddListener(() => View(planetId));
+
+        // The game's own navigation icon where it can be found, else a sign.
+        var sprite = GameStyle.GetNavigationSprite();
+        var navigate = NewButton("Navigate", bg.transform, sprite == null ? "»" : "", 26f);
+        Pin(navigate.GetComponent<RectTransform>(), -6f, 4f);
+        if (sprite != null)
+        {
+            var icon = TaskOverlay.NewImage("Icon", navigate.transform, GameStyle.IconColor);
+            icon.sprite = sprite;
+            TaskOverlay.Stretch(icon.rectTransform, 4f, 4f, 2f, 2f);
+        }
+
+        navigate.onClick.AddListener(() => Navigate(planetId));
+    }
+
+    /// <summary>Shows a planet's tasks in the window; 0 follows the player.</summary>
+    private void View(int planetId)
+    {
+        _viewed = planetId;
+        _showPlanets = false;
+        RefreshUI();
+    }
+
+    /// <summary>Points the game's navigation arrow at the planet, or clears it when it points there already.</summary>
+    private static void Navigate(int planetId)
+    {
+        var navigation = GameMain.mainPlayer?.navigation;
+        if (navigation == null) return;
+        var clear = navigation.indicatorAstroId == planetId;
+        navigation.indicatorAstroId = clear ? 0 : planetId;
+        UIRealtimeTip.Popup(Loc.T(clear ? "alert.navigationCleared" : "alert.navigating", TaskText.PlanetName(planetId)), true, 0);
+    }
+
+    private void AddContentButton(string label, UnityEngine.Events.UnityAction action)
+    {
+        var button = NewButton("Button", _content, label, 0f);
+        var le = button.gameObject.AddComponent<LayoutElement>();
+        le.minHeight = 24f;
+        le.preferredHeight = 24f;
+        button.onClick.AddListener(action);
     }
 
     private Text AddLine(string text)
@@ -202,11 +341,12 @@ public class UIManager : MonoBehaviour
 
         BuildHeader();
         BuildToolbar();
+        BuildUndoBar();
 
         // The rows scroll under the toolbar.
         var viewport = TaskOverlay.NewImage("Viewport", _windowRt, new Color(0f, 0f, 0f, 0f));
         viewport.raycastTarget = true;
-        TaskOverlay.Stretch(viewport.rectTransform, 8f, 8f, HeaderHeight + ToolbarHeight, 8f);
+        TaskOverlay.Stretch(viewport.rectTransform, 8f, 8f, HeaderHeight + ToolbarHeight, UndoBarHeight + 4f);
         viewport.gameObject.AddComponent<RectMask2D>();
 
         var content = new GameObject("Content");
@@ -245,6 +385,14 @@ public class UIManager : MonoBehaviour
         _title = TaskOverlay.NewText("Title", strip.transform, "", 14, GameStyle.TextColor, TextAnchor.MiddleLeft);
         _title.fontStyle = FontStyle.Bold;
         TaskOverlay.Stretch(_title.rectTransform, 10f, 40f, 0f, 0f);
+
+        var planets = NewButton("Planets", strip.transform, Loc.T("window.planetsButton"), 60f);
+        Pin(planets.GetComponent<RectTransform>(), -36f, 4f);
+        planets.onClick.AddListener(() =>
+        {
+            _showPlanets = !_showPlanets;
+            RefreshUI();
+        });
 
         var close = NewButton("CloseButton", strip.transform, "×", 20f);
         var closeRt = close.GetComponent<RectTransform>();
@@ -289,6 +437,40 @@ public class UIManager : MonoBehaviour
         var track = NewButton("Track", _windowRt, Loc.T("window.track"), 80f);
         Pin(track.GetComponent<RectTransform>(), 112f, HeaderHeight + 32f);
         track.onClick.AddListener(_track.Toggle);
+
+        var hide = NewButton("HideDone", _windowRt, "", 90f);
+        Pin(hide.GetComponent<RectTransform>(), -8f, HeaderHeight + 32f);
+        _hideSwitch = hide.GetComponentInChildren<Text>();
+        hide.onClick.AddListener(() =>
+        {
+            _hideDone = !_hideDone;
+            RefreshUI();
+        });
+    }
+
+    // The bar that offers to undo a delete, along the window's bottom.
+    private void BuildUndoBar()
+    {
+        var bar = TaskOverlay.NewImage("UndoBar", _windowRt, GameStyle.RowColor);
+        bar.raycastTarget = true;
+        _undoBar = bar.gameObject;
+        var rt = bar.rectTransform;
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = new Vector2(1f, 0f);
+        rt.pivot = new Vector2(0.5f, 0f);
+        rt.sizeDelta = new Vector2(0f, UndoBarHeight);
+        _undoText = TaskOverlay.NewText("Deleted", bar.transform, "", 12, GameStyle.TextColor, TextAnchor.MiddleLeft);
+        TaskOverlay.Stretch(_undoText.rectTransform, 10f, 80f, 0f, 0f);
+        var undo = NewButton("Undo", bar.transform, Loc.T("window.undo"), 64f);
+        var undoRt = undo.GetComponent<RectTransform>();
+        undoRt.anchorMin = undoRt.anchorMax = undoRt.pivot = new Vector2(1f, 0.5f);
+        undoRt.anchoredPosition = new Vector2(-8f, 0f);
+        undo.onClick.AddListener(() =>
+        {
+            _undo.Undo(Plugin.Instance.GetTodoItems());
+            RefreshUI();
+        });
+        _undoBar.SetActive(false);
     }
 
     /// <summary>Pins a control to the window's top left, or top right for a negative x.</summary>
@@ -384,20 +566,58 @@ public class UIManager : MonoBehaviour
             TaskOverlay.AddTrigger(row.Go.AddComponent<EventTrigger>(), EventTriggerType.PointerClick, (data) => _details.Show(task));
         }
 
-        var icon = TaskOverlay.NewImage("Icon", bg.transform, Color.white);
-        var iconRt = icon.rectTransform;
-        iconRt.anchorMin = iconRt.anchorMax = iconRt.pivot = new Vector2(0f, 0.5f);
-        iconRt.anchoredPosition = new Vector2(8f, 0f);
-        iconRt.sizeDelta = new Vector2(28f, 28f);
-        icon.sprite = GetTaskIcon(task);
-        icon.color = icon.sprite != null ? Color.white : Color.gray;
+        if (task.Type == TaskType.Manual)
+        {
+            // A reminder is checked off by hand.
+            var check = NewButton("Check", bg.transform, "✓", 22f);
+            Pin(check.GetComponent<RectTransform>(), 11f, (RowHeight - 22f) / 2f);
+            row.Check = check.GetComponentInChildren<Text>();
+            check.onClick.AddListener(() =>
+            {
+                task.IsCompleted = !task.IsCompleted;
+                RefreshUI();
+            });
+        }
+        else
+        {
+            var icon = TaskOverlay.NewImage("Icon", bg.transform, Color.white);
+            var iconRt = icon.rectTransform;
+            iconRt.anchorMin = iconRt.anchorMax = iconRt.pivot = new Vector2(0f, 0.5f);
+            iconRt.anchoredPosition = new Vector2(8f, 0f);
+            iconRt.sizeDelta = new Vector2(28f, 28f);
+            icon.sprite = GetTaskIcon(task);
+            icon.color = icon.sprite != null ? Color.white : Color.gray;
+        }
 
-        row.Name = RowText(row, "Name", 12, GameStyle.TextColor, TextAnchor.MiddleLeft, 44f, 200f, -4f);
-        row.Value = RowText(row, "Value", 12, GameStyle.TextColor, TextAnchor.MiddleRight, 44f, 100f, -4f);
-        row.Status = RowText(row, "Status", 10, GameStyle.TextColor, TextAnchor.MiddleRight, 0f, 8f, -4f);
+        row.Name = RowText(row, "Name", 12, GameStyle.TextColor, TextAnchor.MiddleLeft, 44f, 260f, -4f);
+        row.Value = RowText(row, "Value", 12, GameStyle.TextColor, TextAnchor.MiddleRight, 44f, 160f, -4f);
+        if (task.HasEditableTarget)
+        {
+            // A click on the value edits the target.
+            row.Value.raycastTarget = true;
+            var edit = row.Value.gameObject.AddComponent<Button>();
+            edit.targetGraphic = row.Value;
+            edit.onClick.AddListener(() => EditTarget(row));
+        }
+
+        row.Status = RowText(row, "Status", 10, GameStyle.TextColor, TextAnchor.MiddleRight, 0f, 64f, -4f);
         row.Status.fontStyle = FontStyle.Bold;
         row.Status.rectTransform.anchorMin = new Vector2(1f, 1f);
         row.Status.rectTransform.sizeDelta = new Vector2(90f, 15f);
+
+        var list = Plugin.Instance.GetTodoItems();
+        if (TaskList.CanMove(list, task, -1)) MoveButton(row, "Up", -44f, -1);
+        if (TaskList.CanMove(list, task, 1)) MoveButton(row, "Down", -24f, 1);
+        var delete = NewButton("Delete", bg.transform, "×", 18f);
+        Pin(delete.GetComponent<RectTransform>(), -4f, 3f);
+        delete.GetComponent<RectTransform>().sizeDelta = new Vector2(18f, 18f);
+        GameStyle.StyleIconButton(delete, 12f);
+        delete.onClick.AddListener(() =>
+        {
+            _undo.Delete(Plugin.Instance.GetTodoItems(), task, Time.unscaledTime);
+            _undoText.text = Loc.T("window.deleted", TaskText.Title(task));
+            RefreshUI();
+        });
 
         var bar = TaskOverlay.NewImage("Bar", bg.transform, GameStyle.BarBackground);
         var barRt = bar.rectTransform;
@@ -415,6 +635,50 @@ public class UIManager : MonoBehaviour
         row.Progress = RowText(row, "Progress", 10, GameStyle.MutedText, TextAnchor.MiddleLeft, 44f, 8f, -28f);
         row.Detail = RowText(row, "Detail", 10, GameStyle.ActualText, TextAnchor.MiddleRight, 44f, 8f, -28f);
         return row;
+    }
+
+    // An arrow that moves the task up or down inside its group; the down arrow is the up one turned over.
+    private void MoveButton(Row row, string name, float x, int direction)
+    {
+        var button = NewButton(name, row.Go.transform, "", 18f);
+        Pin(button.GetComponent<RectTransform>(), x, 3f);
+        button.GetComponent<RectTransform>().sizeDelta = new Vector2(18f, 18f);
+        button.GetComponent<Image>().color = GameStyle.SubtleButtonColor;
+        var arrow = TaskOverlay.NewImage("Arrow", button.transform, GameStyle.IconColor);
+        arrow.sprite = GameStyle.GetArrowSprite();
+        TaskOverlay.Stretch(arrow.rectTransform, 4f, 4f, 4f, 4f);
+        if (direction > 0) arrow.transform.localScale = new Vector3(1f, -1f, 1f);
+        button.onClick.AddListener(() =>
+        {
+            TaskList.Move(Plugin.Instance.GetTodoItems(), row.Task, direction);
+            RefreshUI();
+        });
+    }
+
+    /// <summary>
+    ///     Opens a box holding the task's target over its value. Enter saves a valid target,
+    ///     Esc or anything else keeps the old one.
+    /// </summary>
+    private void EditTarget(Row row)
+    {
+        if (row.Edit != null) return;
+        var task = row.Task;
+        row.Edit = NewInput("Target", row.Go.transform, "", 80f);
+        Pin(row.Edit.GetComponent<RectTransform>(), -170f, 2f);
+        row.Edit.text = task.TargetAmount.ToString(CultureInfo.InvariantCulture);
+        row.Progress.text = Loc.T(task.Type is TaskType.Power or TaskType.Sphere ? "window.editTargetMW" : "window.editTarget");
+        row.Edit.onEndEdit.AddListener(text =>
+        {
+            var enter = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+            if (enter && !Input.GetKeyDown(KeyCode.Escape) && TaskList.TryParseTarget(text, out var target))
+            {
+                task.SetTarget(target);
+                Plugin.Instance.OnTargetEdited(task);
+            }
+
+            RefreshUI();
+        });
+        row.Edit.ActivateInputField();
     }
 
     // A line of text in a row, inset from both sides, hanging from the given height.
@@ -436,7 +700,8 @@ public class UIManager : MonoBehaviour
         row.Name.text = TaskText.ShortName(task);
         row.Value.text = task.Type == TaskType.Manual ? "" : TaskText.ShortValue(task);
         row.Fill.anchorMax = new Vector2(TaskText.Progress(task), 1f);
-        row.Progress.text = task.Type == TaskType.Manual ? "" : TaskText.ProgressLine(task);
+        if (row.Edit == null) row.Progress.text = task.Type == TaskType.Manual ? "" : TaskText.ProgressLine(task);
+        if (row.Check != null) row.Check.enabled = task.IsCompleted;
         row.Detail.text = DetailLine(task);
 
         var (text, tone) = StatusTag(task);
@@ -485,5 +750,7 @@ public class UIManager : MonoBehaviour
         public Image FillImage;
         public Text Progress;
         public Text Detail;
+        public Text Check;
+        public InputField Edit;
     }
 }

@@ -194,6 +194,8 @@ namespace UnityEngine
 
         public Transform parent { get; private set; }
 
+        public Vector3 localScale { get; set; } = new Vector3(1f, 1f, 1f);
+
         public int childCount => children.Count;
 
         public Transform GetChild(int index)
@@ -385,6 +387,20 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Vector2 v && this == v;
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+    }
+
+    public struct Vector3
+    {
+        public float x;
+        public float y;
+        public float z;
+
+        public Vector3(float x, float y, float z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
     }
 
     public struct Vector4

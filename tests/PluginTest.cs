@@ -40,11 +40,17 @@ namespace Tests
 
         protected TodoItem Task(int index) => Plugin.GetTodoItems()[index];
 
-        /// <summary>The shown button with this label (inside the given object, if any).</summary>
+        /// <summary>The shown button with this label or name (inside the given object, if any).</summary>
         protected static Button Button(string label, GameObject within = null)
         {
             var root = within ?? UIRoot.instance.overlayCanvas.gameObject;
-            return root.GetComponentsInChildren<Button>(false).First(b => b.GetComponentInChildren<Text>()?.text == label);
+            return root.GetComponentsInChildren<Button>(false).First(b => b.name == label || b.GetComponentInChildren<Text>()?.text == label);
+        }
+
+        /// <summary>The row (or line) holding the shown text.</summary>
+        protected static GameObject Row(string text)
+        {
+            return UIRoot.instance.overlayCanvas.GetComponentsInChildren<Text>(false).First(x => x.text == text).transform.parent.gameObject;
         }
 
         protected static void Click(string label, GameObject within = null) => Button(label, within).onClick.Invoke();

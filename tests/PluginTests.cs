@@ -153,11 +153,11 @@ namespace Tests
 
             Assert.Equal(new[]
             {
-                "Earth", "×", "Add a reminder...", "Add", "Add: Planet", "Track...",
-                "Gear", "135/150", "MISSING INPUT", "Cap 135 / 150 /min [90%]", "Actual 100/min",
-                "Iron Ingot surplus", "+20/min", "DONE", "Surplus +20 / +10 /min [100%]", "Made 120  Used 100",
+                "Earth", "planets", "×", "Add a reminder...", "Add", "Add: Planet", "Track...", "Hide done",
+                "Gear", "135/150", "MISSING INPUT", "×", "Cap 135 / 150 /min [90%]", "Actual 100/min",
+                "Iron Ingot surplus", "+20/min", "DONE", "×", "Surplus +20 / +10 /min [100%]", "Made 120  Used 100",
                 "Global (1 open / 1)",
-                "Basic Logistics System", "33%", "RESEARCHING", "1,200 / 3,600 hashes [33%]", "Researching"
+                "Basic Logistics System", "33%", "RESEARCHING", "×", "1,200 / 3,600 hashes [33%]", "Researching"
             }, World.ScreenTexts());
 
             // In space the window keeps the last planet.
