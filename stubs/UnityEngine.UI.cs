@@ -15,7 +15,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
         {
@@ -28,7 +27,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke(T0 arg0)
         {
@@ -51,7 +49,7 @@ namespace UnityEngine.EventSystems
         public Camera pressEventCamera { get; set; }
     }
 
-    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, BeginDrag = 13, EndDrag = 14 }
+    public enum EventTriggerType { PointerDown = 2, PointerClick = 4, Drag = 5, BeginDrag = 13, EndDrag = 14 }
 
     public class EventTrigger : MonoBehaviour
     {
@@ -100,7 +98,6 @@ namespace UnityEngine.UI
     public class Selectable : Behaviour
     {
         public Graphic targetGraphic { get; set; }
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable
@@ -139,10 +136,10 @@ namespace UnityEngine.UI
         public Graphic placeholder { get; set; }
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public bool isFocused { get; private set; }
-
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
+        // Focus goes to the box; the stand-in takes no typing.
+        public void ActivateInputField()
+        {
+        }
     }
 
     public class LayoutElement : Behaviour
@@ -150,9 +147,6 @@ namespace UnityEngine.UI
         public bool ignoreLayout { get; set; }
         public float minHeight { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float minWidth { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
     }
 
     public class HorizontalOrVerticalLayoutGroup : Behaviour
@@ -178,7 +172,6 @@ namespace UnityEngine.UI
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
         public FitMode verticalFit { get; set; }
-        public FitMode horizontalFit { get; set; }
     }
 
     public class ScrollRect : Behaviour

@@ -203,11 +203,6 @@ namespace UnityEngine
             return children[index];
         }
 
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
-        }
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             this.parent?.children.Remove(this);
@@ -220,16 +215,6 @@ namespace UnityEngine
             if (parent == null) return;
             parent.children.Remove(this);
             parent.children.Insert(Math.Max(0, Math.Min(index, parent.children.Count)), this);
-        }
-
-        public int GetSiblingIndex()
-        {
-            return parent == null ? 0 : parent.children.IndexOf(this);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
         }
     }
 
@@ -308,13 +293,8 @@ namespace UnityEngine
     {
         private Color32[] _pixels;
 
-        public int width { get; }
-        public int height { get; }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
         }
 
         public void SetPixels32(Color32[] colors)
@@ -322,11 +302,7 @@ namespace UnityEngine
             _pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32()
-        {
-            return _pixels;
-        }
-
+        // Uploads to the graphics card, which this stand-in has not.
         public void Apply()
         {
         }
@@ -334,13 +310,11 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public Vector4 border { get; set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect };
+            return new Sprite();
         }
     }
 
@@ -379,7 +353,6 @@ namespace UnityEngine
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -478,7 +451,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
     }
 
     public struct Color32
@@ -517,22 +489,15 @@ namespace UnityEngine
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-        public static float Max(float a, float b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
     }
 
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
         Return = 13,
         Escape = 27,
-        Space = 32,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        T = 116,
         KeypadEnter = 271,
-        UpArrow = 273,
-        DownArrow = 274,
         RightShift = 303,
         LeftShift = 304,
         RightControl = 305,
@@ -540,15 +505,13 @@ namespace UnityEngine
         RightAlt = 307,
         LeftAlt = 308,
         RightCommand = 309,
-        LeftCommand = 310,
-        Mouse0 = 323
+        LeftCommand = 310
     }
 
     public static class Time
     {
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float time { get; internal set; }
     }
 
     public static class Input
@@ -574,7 +537,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime, params KeyCode[] keysDown)
         {
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Input.Held.Clear();
             Input.Down.Clear();
@@ -599,7 +561,7 @@ namespace UnityEngine
         public static void Reset()
         {
             foreach (var obj in Object.Live.ToList()) obj.MarkDestroyed();
-            Time.deltaTime = Time.time = Time.unscaledTime = 0f;
+            Time.deltaTime = Time.unscaledTime = 0f;
             Input.Held.Clear();
             Input.Down.Clear();
         }

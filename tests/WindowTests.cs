@@ -29,6 +29,22 @@ namespace Tests
         }
 
         [Fact]
+        public void DraggingTheHeaderMovesTheWindowAndSavesItsPlacement()
+        {
+            Open();
+            var header = Clickable("Earth");
+            var window = (RectTransform)header.transform.parent;
+            Assert.Equal((-288f, 378f, 576f, 756f), (window.anchoredPosition.x, window.anchoredPosition.y, window.sizeDelta.x, window.sizeDelta.y));
+            foreach (var entry in header.GetComponent<UnityEngine.EventSystems.EventTrigger>().triggers)
+            {
+                entry.callback.Invoke(new UnityEngine.EventSystems.PointerEventData { delta = new Vector2(40f, -20f) });
+            }
+
+            Assert.Equal((-248f, 358f, 576f, 756f), (Plugin.WindowX.Value, Plugin.WindowY.Value, Plugin.WindowWidth.Value, Plugin.WindowHeight.Value));
+            Assert.Contains("X = -248", System.IO.File.ReadAllText(System.IO.Path.Combine(ConfigFolder, "com.belsario.dsp.taskmaster.cfg")));
+        }
+
+        [Fact]
         public void ReminderBoxAddsToThePlanetOrGlobalList()
         {
             Open();
