@@ -139,7 +139,6 @@ public class UIManager : MonoBehaviour
             return;
         }
 
-
         if (planetId == 0)
         {
             AddLine(Loc.T("window.landOnPlanet"));
