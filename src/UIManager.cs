@@ -45,6 +45,7 @@ public class UIManager : MonoBehaviour
     private bool _showPlanets;
 
     private bool _planetsShowDone;
+    private string _doneStates = "";
 
     private GameObject _window;
     private RectTransform _windowRt;
@@ -127,6 +128,7 @@ public class UIManager : MonoBehaviour
 
         var plugin = Plugin.Instance;
         var tasks = plugin.GetTodoItems();
+        _doneStates = DoneStates(tasks);
         var planetId = ViewedPlanetId;
         _title.text = HeaderTitle(planetId);
         _addSwitch.text = Loc.T(AddPlanetId == 0 ? "window.addGlobal" : "window.addPlanet");
@@ -160,6 +162,12 @@ public class UIManager : MonoBehaviour
     public void UpdateValues()
     {
         if (!IsWindowOpen) return;
+        // A task done or reopened by the game moves to its half, as after a click.
+        if (DoneStates(Plugin.Instance.GetTodoItems()) != _doneStates)
+        {
+            RefreshUI();
+            return;
+        }
         foreach (var row in _rows) UpdateRow(row);
         if (_undo.Expire(Time.unscaledTime)) _undoBar.SetActive(false);
         _details.Refresh();
@@ -171,6 +179,8 @@ public class UIManager : MonoBehaviour
         Plugin.Instance.GetTodoItems().Add(task);
         RefreshUI();
     }
+
+    private static string DoneStates(List<TodoItem> tasks) => string.Concat(tasks.Select(t => t.IsCompleted ? '1' : '0'));
 
     private string HeaderTitle(int planetId)
     {

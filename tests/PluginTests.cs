@@ -145,8 +145,8 @@ namespace Tests
         [Fact]
         public void AltTOpensTheWindowWithTheRowsAndTheHeader()
         {
-            Start(new TodoItem(null, TaskType.ProductionTarget, World.Gear, 150, World.PlanetId),
-                new TodoItem(null, TaskType.Surplus, World.IronIngot, 10, World.PlanetId),
+            Start(new TodoItem(null, TaskType.Surplus, World.IronIngot, 10, World.PlanetId),
+                new TodoItem(null, TaskType.ProductionTarget, World.Gear, 150, World.PlanetId),
                 new TodoItem(null, TaskType.Research, World.Logistics, 0));
             Engine.Run(1.5f);
             Engine.Frame(0.1f, KeyCode.LeftAlt, KeyCode.T);
@@ -159,6 +159,14 @@ namespace Tests
                 "Global (1 open / 1)",
                 "Basic Logistics System", "33%", "RESEARCHING", "×", "1,200 / 3,600 hashes [33%]", "Researching"
             }, World.ScreenTexts());
+
+            // The game reopens the surplus and finishes the research with no click: rows and counts follow.
+            World.SetStat(World.IronIngot, 120, 115);
+            GameMain.history.techStates[World.Logistics] = new TechState { unlocked = true, hashNeeded = 3600, hashUploaded = 3600 };
+            Engine.Run(1f);
+            var texts = World.ScreenTexts();
+            Assert.True(texts.IndexOf("Iron Ingot surplus") < texts.IndexOf("Gear"));
+            Assert.Contains("Global (0 open / 1)", texts);
 
             // In space the window keeps the last planet.
             GameMain.localPlanet = null;
