@@ -93,9 +93,15 @@ namespace DSPTaskMaster
             var edges = new Dictionary<int, List<ChainInput>>();
             var onPath = new HashSet<int>();
             var postOrder = new List<int>();
+            // Each item's shortest depth yet; a shorter one found later plans the chain again.
+            var least = new Dictionary<int, int>();
+            bool again;
 
             void Expand(int itemId, ChainItem item, int depth)
             {
+                int was;
+                depth = least.TryGetValue(itemId, out was) ? Math.Min(was, depth) : depth;
+                least[itemId] = depth;
                 onPath.Add(itemId);
                 var edge = new List<ChainInput>();
                 edges[itemId] = edge;
@@ -124,13 +130,27 @@ namespace DSPTaskMaster
                         {
                             Expand(slot.ItemId, sub, depth + 1);
                         }
+                        else if (least[slot.ItemId] > depth + 1)
+                        {
+                            least[slot.ItemId] = depth + 1;
+                            again = true;
+                        }
                     }
                 }
                 onPath.Remove(itemId);
                 postOrder.Add(itemId);
             }
 
-            Expand(parent.ItemId, top, 0);
+            do
+            {
+                again = false;
+                edges.Clear();
+                postOrder.Clear();
+                stoppedTracked.Clear();
+                stoppedImported.Clear();
+                Expand(parent.ItemId, top, 0);
+            }
+            while (again);
             postOrder.Reverse();
             var needed = new Dictionary<int, double>();
             needed[parent.ItemId] = parent.TargetAmount;

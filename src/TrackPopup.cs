@@ -252,7 +252,7 @@ internal class TrackPopup
     ///     Lines its children up, each at its own height: a page down, filling its width, or
     ///     a strip across, each at its own width.
     /// </summary>
-    private static RectTransform NewGroup<T>(string name, Transform parent, bool fillWidth) where T : HorizontalOrVerticalLayoutGroup, new()
+    private static RectTransform NewGroup<T>(string name, Transform parent, bool fillWidth) where T : HorizontalOrVerticalLayoutGroup
     {
         var go = new GameObject(name);
         var rt = go.AddComponent<RectTransform>();

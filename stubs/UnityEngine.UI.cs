@@ -161,10 +161,16 @@ namespace UnityEngine.UI
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
+        protected VerticalLayoutGroup()
+        {
+        }
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
+        protected HorizontalLayoutGroup()
+        {
+        }
     }
 
     public class ContentSizeFitter : Behaviour

@@ -103,10 +103,11 @@ namespace UnityEngine
             _active = value;
         }
 
-        public T AddComponent<T>() where T : Component, new()
+        public T AddComponent<T>() where T : Component
         {
             if (typeof(T) == typeof(RectTransform) || typeof(T) == typeof(Transform)) return (T)(Component)transform;
-            var c = new T();
+            // Unity's own components have protected constructors.
+            var c = (T)Activator.CreateInstance(typeof(T), true);
             c.Attach(this);
             // Unity runs Awake as the component is added.
             if (c is MonoBehaviour mb) mb.Call("Awake");
