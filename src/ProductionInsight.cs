@@ -24,7 +24,7 @@ namespace DSPTaskMaster
             // itemId -> (building, recipe) -> group, over every factory of the placement
             var makers = new Dictionary<int, Dictionary<long, MachineGroup>>();
             // buildings placed per building type: which machine to plan with when there are none
-            var bought = new Dictionary<int, int>();
+            var placed = new Dictionary<int, int>();
             foreach (var factory in factories)
             {
                 var factorySystem = factory.factorySystem;
@@ -36,9 +36,9 @@ namespace DSPTaskMaster
                     {
                         ref AssemblerComponent a = ref factorySystem.assemblerPool[i];
                         if (a.id != i || a.recipeId <= 0 || a.recipeExecuteData == null) continue;
-                        int b = GetBuildingId(factory, a.entityId); int o;
-                        bought[b] = bought.TryGetValue(b, out o) ? o + 1 : 1;
-                        AddMachine(makers, b, a.recipeId, a.recipeExecuteData,
+                        int buildingId = GetBuildingId(factory, a.entityId); int count;
+                        placed[buildingId] = placed.TryGetValue(buildingId, out count) ? count + 1 : 1;
+                        AddMachine(makers, buildingId, a.recipeId, a.recipeExecuteData,
                                    Math.Max(a.speed, a.speedOverride), a.extraSpeed);
                         if (Makes(a.recipeExecuteData, task.ItemId))
                         {
@@ -55,9 +55,9 @@ namespace DSPTaskMaster
                         ref LabComponent lab = ref factorySystem.labPool[i];
                         if (lab.id != i || lab.researchMode || lab.recipeId <= 0
                             || lab.recipeExecuteData == null) continue;
-                        int b = GetBuildingId(factory, lab.entityId); int o;
-                        bought[b] = bought.TryGetValue(b, out o) ? o + 1 : 1;
-                        AddMachine(makers, b, lab.recipeId, lab.recipeExecuteData,
+                        int buildingId = GetBuildingId(factory, lab.entityId); int count;
+                        placed[buildingId] = placed.TryGetValue(buildingId, out count) ? count + 1 : 1;
+                        AddMachine(makers, buildingId, lab.recipeId, lab.recipeExecuteData,
                                    Math.Max(lab.speed, lab.speedOverride), lab.extraSpeed);
                         if (Makes(lab.recipeExecuteData, task.ItemId))
                         {
@@ -77,8 +77,8 @@ namespace DSPTaskMaster
                         double rate = ProductionMath.MinerRatePerMinute(ref m, factory.veinPool,
                                                                         miningSpeed, out int product);
                         if (product <= 0) continue;
-                        int b = GetBuildingId(factory, m.entityId);
-                        var g = GetGroup(makers, product, b, 0, null);
+                        int buildingId = GetBuildingId(factory, m.entityId);
+                        var g = GetGroup(makers, product, buildingId, 0, null);
                         g.Count++;
                         g.TotalRate += rate;
                         if (m.type == EMinerType.Vein) g.Veins += m.veinCount;
@@ -93,7 +93,7 @@ namespace DSPTaskMaster
             if (report.Main == null && report.Machines == 0 && task.CurrentAmount <= 0)
             {
                 report.PlannedRecipe = PickRecipe(task.ItemId);
-                report.Main = PlannedGroup(report.PlannedRecipe, task.ItemId, bought);
+                report.Main = PlannedGroup(report.PlannedRecipe, task.ItemId, placed);
                 if (report.Main == null) report.PlannedRecipe = null;
             }
 
@@ -133,7 +133,7 @@ namespace DSPTaskMaster
                     input.ImportIncoming = info.Incoming;
                 }
                 if (input.Makers == null && !input.IsImported)
-                    input.Makers = PlannedGroup(PickRecipe(itemId), itemId, bought);
+                    input.Makers = PlannedGroup(PickRecipe(itemId), itemId, placed);
                 report.Inputs.Add(input);
             }
 

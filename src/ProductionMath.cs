@@ -64,11 +64,11 @@ namespace DSPTaskMaster
                     if (beltSpeed > 0)
                     {
                         double perSecond = Math.Min(beltSpeed * 6.0, 30.0);
-                        double chainGate = fr.fluidInputCount > 0 && fr.fluidInputCargoCount > 0.0001f
+                        double stack = fr.fluidInputCount > 0 && fr.fluidInputCargoCount > 0.0001f
                             ? Math.Max(1, fr.fluidInputCount / (double)fr.fluidInputCargoCount) : 1;
                         int inc = fr.fluidInputCount > 0 ? fr.fluidInputInc / fr.fluidInputCount : 0;
-                        double surface = Cargo.accTableMilli[Mathf.Clamp(inc, 0, 10)];
-                        AddRate(totals, fr.productId, perSecond * chainGate * 60 * fr.produceProb * (1 + surface));
+                        double boost = Cargo.accTableMilli[Mathf.Clamp(inc, 0, 10)];
+                        AddRate(totals, fr.productId, perSecond * stack * 60 * fr.produceProb * (1 + boost));
                     }
                 }
             }

@@ -85,7 +85,7 @@ namespace DSPTaskMaster
 
         public ChainItem ChainLookup(int itemId)
         {
-            return Chain.TryGetValue(itemId, out ChainItem b) ? b : null;
+            return Chain.TryGetValue(itemId, out ChainItem item) ? item : null;
         }
     }
 }
