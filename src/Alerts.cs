@@ -106,7 +106,7 @@ namespace DSPTaskMaster
             AlertState to = change.To;
             if (to == AlertState.Met && from == AlertState.Below)
             {
-                return Equals(item.Type, TaskType.Research) ? Loc.T("alert.done", TaskText.Title(item)) : Loc.T("alert.reached", TaskText.Title(item), TaskText.ShortValue(item));
+                return item.Type == TaskType.Research ? Loc.T("alert.done", TaskText.Title(item)) : Loc.T("alert.reached", TaskText.Title(item), TaskText.ShortValue(item));
             }
             if (!alertBehind)
             {

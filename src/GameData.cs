@@ -189,7 +189,7 @@ namespace DSPTaskMaster
             var spheres = GameMain.data?.dysonSpheres;
             var star = GameMain.data?.galaxy?.StarById(starId);
             return spheres == null || star == null || star.index < 0 || star.index >= spheres.Length
-                ? (DysonSphere)null
+                ? null
                 : spheres[star.index];
         }
 

@@ -118,7 +118,7 @@ namespace DSPTaskMaster
         {
             var img = btn.GetComponent<Image>();
             img.sprite = null;
-            img.color = new Color(0f, 0f, 0f, 0f);
+            img.color = Color.clear;
             var label = btn.GetComponentInChildren<Text>();
             if (CloseSprite != null)
             {

@@ -95,7 +95,7 @@ namespace DSPTaskMaster
         private static string Describe(string text)
         {
             SortedSet<int> numbers = Placeholders(text);
-            return numbers.Count == 0 ? "none" : string.Join(" ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(numbers, number => "{" + number + "}")));
+            return numbers.Count == 0 ? "none" : string.Join(" ", numbers.Select(number => "{" + number + "}"));
         }
 
         /// <summary>

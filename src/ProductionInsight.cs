@@ -178,7 +178,7 @@ namespace DSPTaskMaster
                                Dictionary<int, ImportInfo> imports)
         {
             var pending = new List<int> { itemId };
-            for (int depth = 0; depth <= 10 && pending.Count > 0; depth++)
+            for (int depth = 0; depth <= InputTracking.MaxChainDepth && pending.Count > 0; depth++)
             {
                 var next = new List<int>();
                 foreach (int item in pending)
@@ -263,12 +263,11 @@ namespace DSPTaskMaster
             // per machine, at the chosen building's speed, no modules
             double rate = 3600.0 * BuildingSpeed(building, recipe.Type)
                         / (recipe.TimeSpend * 10000.0);
-            RecipeExecuteData executeData;
             return new MachineGroup
             {
                 BuildingId = building.ID, Count = 1, Planned = true,
                 Recipe = RecipeProto.recipeExecuteData != null
-                         && RecipeProto.recipeExecuteData.TryGetValue(recipe.ID, out executeData)
+                         && RecipeProto.recipeExecuteData.TryGetValue(recipe.ID, out RecipeExecuteData executeData)
                     ? executeData
                     : new RecipeExecuteData(recipe.Items, recipe.ItemCounts, recipe.Results, recipe.ResultCounts,
                                             recipe.TimeSpend * 10000, 0, recipe.productive),

@@ -61,9 +61,9 @@ namespace DSPTaskMaster
             if (item.Type == TaskType.Research)
             {
                 if (item.IsCompleted) return 1f;
-                return item.TotalAmount <= 0 ? 0f : Mathf.Clamp01((float)item.CurrentAmount / (float)item.TotalAmount);
+                return item.TotalAmount <= 0 ? 0f : Mathf.Clamp01((float)item.CurrentAmount / item.TotalAmount);
             }
-            return item.TargetAmount <= 0 ? 0f : Mathf.Clamp01((float)item.CurrentAmount / (float)item.TargetAmount);
+            return item.TargetAmount <= 0 ? 0f : Mathf.Clamp01((float)item.CurrentAmount / item.TargetAmount);
         }
 
         /// <summary>

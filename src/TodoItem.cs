@@ -92,7 +92,7 @@ namespace DSPTaskMaster
                 return;
             }
             TargetAmount = target;
-            IsCompleted = TargetAmount > 0 && !(CurrentAmount < TargetAmount);
+            IsCompleted = TargetAmount > 0 && CurrentAmount >= TargetAmount;
         }
 
         public TodoItem(string desc, TaskType type, int itemId, int target, int planetId = 0)
