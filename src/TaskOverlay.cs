@@ -54,11 +54,11 @@ public class TaskOverlay
     private GameObject _root;
     private RectTransform _rootRt;
     private Canvas _canvas;
-    private bool _dragged;
-    private Text _headerRight;
 
     // Drag is tracked rather than read from the event data: Unity's own flag is cleared at
     // end-drag time, which is too late to cancel the click that arrives right after release.
+    private bool _dragged;
+    private Text _headerRight;
 
     /// <summary>Hides the overlay.</summary>
     public void Hide()
@@ -99,14 +99,14 @@ public class TaskOverlay
         // Active tasks first (the cap applies to them), then any just-finished task still
         // showing as Done.
         var shown = active.Take(MaxRows).ToList();
-        foreach (var gone in _rows)
+        foreach (var entry in _rows)
         {
-            if (!gone.Value.Task.IsCompleted || !visible.Contains(gone.Value.Task) || shown.Contains(gone.Value.Task))
+            if (!entry.Value.Task.IsCompleted || !visible.Contains(entry.Value.Task) || shown.Contains(entry.Value.Task))
             {
                 continue;
             }
 
-            shown.Add(gone.Value.Task);
+            shown.Add(entry.Value.Task);
         }
 
         if (shown.Count == 0)
@@ -322,7 +322,6 @@ public class TaskOverlay
     {
         var now = Time.unscaledTime;
         if (task.Research != ResearchStatus.Researching || task.TotalAmount <= 0)
-
         {
             _research.Remove(task);
             return "";
@@ -494,12 +493,12 @@ public class TaskOverlay
         var strip = NewImage("Strip", header.transform, AccentSoft);
         Stretch(strip.rectTransform, 0f, 0f, 0f, 0f);
 
-        var descLine = NewImage("Line", header.transform, Line);
-        var dlRt = descLine.rectTransform;
-        dlRt.anchorMin = new Vector2(0f, 0f);
-        dlRt.anchorMax = new Vector2(1f, 0f);
-        dlRt.pivot = new Vector2(0.5f, 0f);
-        dlRt.sizeDelta = new Vector2(0f, 1f);
+        var line = NewImage("Line", header.transform, Line);
+        var lineRt = line.rectTransform;
+        lineRt.anchorMin = new Vector2(0f, 0f);
+        lineRt.anchorMax = new Vector2(1f, 0f);
+        lineRt.pivot = new Vector2(0.5f, 0f);
+        lineRt.sizeDelta = new Vector2(0f, 1f);
 
         var left = NewText("Title", header.transform, Loc.T("overlay.title"), 11, HeaderText, TextAnchor.MiddleLeft);
         left.fontStyle = FontStyle.Bold;
@@ -711,7 +710,6 @@ public class TaskOverlay
     {
         var plugin = Plugin.Instance;
         if (plugin.OverlayX.Value != 0f || plugin.OverlayY.Value != 0f)
-
         {
             return new Vector2(plugin.OverlayX.Value, plugin.OverlayY.Value);
         }
